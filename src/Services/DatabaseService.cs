@@ -6332,4 +6332,7 @@ public static class DatabaseService
 
         return resumenes;
     }
+
+    // TEMPORARY placeholder (issue 6): replace with the real evidence storage.
+    public static List<EvidenciaReparacionRegistro> ObtenerEvidenciasPorReparacion(string folio) => new();
 }

@@ -1,6 +1,5 @@
 using System;
 using CalbeVio.Services;
-using static CalbeVio.Services.UsuarioService;
 
 namespace CalbeVio.Services
 {

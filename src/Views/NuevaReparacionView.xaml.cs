@@ -144,7 +144,7 @@ namespace CalbeVio.Views
                     Notas = TxtNotas.Text.Trim(),
                     FechaCreacion = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
                 };
-                var dashboardWindow = Window.GetWindow(this) as DashboardWindow;
+                var dashboardWindow = Window.GetWindow(this) as MainWindow;
 
                 if (dashboardWindow != null)
                 {
