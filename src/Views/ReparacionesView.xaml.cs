@@ -362,11 +362,11 @@ namespace CalbeVio.Views
             return valor switch
             {
                 "recibido" or "received" or "recebido" => "recibido",
-                "diagnóstico" or "diagnostico" or "diagnosis" => "diagnostico",
+                "diagnóstico" or "diagnostico" or "diagnosis" or "en diagnóstico" => "diagnostico",
                 "esperando autorización" or "esperando autorizacion" or "aguardando autorização" or "aguardando autorizacao" or "waiting for authorization" => "esperando_autorizacion",
                 "esperando refacción" or "esperando refaccion" or "waiting for part" or "aguardando peça" or "aguardando peca" => "esperando_refaccion",
-                "reparando" or "repairing" or "em reparo" => "reparando",
-                "terminado" or "completed" or "concluído" or "concluido" => "terminado",
+                "reparando" or "repairing" or "em reparo" or "en reparación" => "reparando",
+                "terminado" or "completed" or "concluído" or "concluido" or "listo" => "terminado",
                 "entregue" or "delivered" or "entregado" => "entregado",
                 "cancelado" or "canceled" or "cancelled" => "cancelado",
                 _ => valor
