@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows;
 using CalbeVio.Services;
 using CalbeVio.Views;
@@ -24,6 +25,7 @@ namespace CalbeVio
         {
             CargarUsuarioActual();
             AplicarPermisosUsuario();
+            CargarResumenDashboard();
         }
 
         private void CargarUsuarioActual()
@@ -303,10 +305,16 @@ namespace CalbeVio
         private void BtnInventario_Click(object sender,
             RoutedEventArgs e)
         {
-            MostrarInventario();
+            MostrarInventario(false);
         }
 
-        private void MostrarInventario()
+        private void BtnNuevoProducto_Click(object sender,
+            RoutedEventArgs e)
+        {
+            MostrarInventario(true);
+        }
+
+        private void MostrarInventario(bool abrirFormulario)
         {
             DashboardPanel.Visibility = Visibility.Collapsed;
             MainContent.Visibility = Visibility.Visible;
@@ -319,6 +327,11 @@ namespace CalbeVio
 
             BtnInventario.Style =
                 (Style)FindResource("MenuButtonActive");
+
+            if (abrirFormulario)
+            {
+                vista.AbrirNuevoProducto();
+            }
         }
 
         private void BtnVentas_Click(object sender,
@@ -464,6 +477,28 @@ namespace CalbeVio
 
             CargarUsuarioActual();
             AplicarPermisosUsuario();
+            CargarResumenDashboard();
+        }
+
+        /// <summary>
+        /// Today's sales and the repairs counted by the status the program writes: Recibido;
+        /// En diagnóstico and En reparación; Listo.
+        /// </summary>
+        private void CargarResumenDashboard()
+        {
+            string hoy = DateTime.Now.ToString("yyyy-MM-dd");
+
+            decimal ventasHoy = DatabaseService.ObtenerVentas()
+                .Where(x => (x.Fecha ?? "").StartsWith(hoy))
+                .Sum(x => x.Total);
+
+            var reparaciones = DatabaseService.ObtenerReparaciones();
+
+            LblMonedaDashboard.Text = MonedaService.ObtenerSimbolo();
+            LblVentasHoy.Text = ventasHoy.ToString("N2");
+            LblEquiposRecibidos.Text = reparaciones.Count(x => x.Estado == "Recibido").ToString();
+            LblEnReparacion.Text = reparaciones.Count(x => x.Estado == "En diagnóstico" || x.Estado == "En reparación").ToString();
+            LblTerminados.Text = reparaciones.Count(x => x.Estado == "Listo").ToString();
         }
 
         /// <summary>
