@@ -166,7 +166,7 @@ namespace CalbeVio.Services
     /// </summary>
     public static class LicenciaService
     {
-        private const string UrlBase = "https://licencias.example/api/";
+        internal static string UrlBase = "https://licencias.example/api/";
 
         /// <summary>
         /// A single shared client for all requests. With the 15 second timeout, a server that does
