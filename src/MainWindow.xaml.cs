@@ -497,6 +497,29 @@ namespace CalbeVio
                 (Style)FindResource("MenuButton");
         }
 
+        /// <summary>
+        /// The intake photo dialog of a new repair form is open: the left menu and "Cerrar sesión"
+        /// are disabled so nothing replaces the form under the dialog.
+        /// </summary>
+        public void IniciarMostrarFormularioRecepcion(NuevaReparacionView vista)
+        {
+            HabilitarMenu(false);
+        }
+
+        public void FinalizarMostrarFormularioRecepcion(NuevaReparacionView vista)
+        {
+            HabilitarMenu(true);
+        }
+
+        private void HabilitarMenu(bool habilitado)
+        {
+            foreach (var boton in new[] { BtnInicio, BtnReparaciones, BtnClientes, BtnInventario,
+                BtnVentas, BtnCaja, BtnReportes, BtnConfiguracion, BtnCerrarSesion })
+            {
+                boton.IsEnabled = habilitado;
+            }
+        }
+
         private string ObtenerTexto(string clave, string predeterminado)
         {
             var valor = TryFindResource(clave);

@@ -41,6 +41,7 @@ public static class DatabaseService
         CrearTablaClientes(conexion);
         CrearTablaProductos(conexion);
         CrearTablaMovimientosInventario(conexion);
+        CrearTablaEvidenciasReparaciones(conexion);
 
         CrearTablaVentas(conexion);
         MigrarTablaVentas(conexion);
@@ -3178,6 +3179,9 @@ public static class DatabaseService
         if (reparacion.Total < 0 || reparacion.Anticipo < 0 || reparacion.Anticipo > reparacion.Total)
             throw new ArgumentException("Verifica el total y el anticipo de la reparación.");
         string metodo = (metodoPagoAnticipo ?? "").Trim();
+        // The form's card methods are stored as "Tarjeta", the method payments, the register and
+        // the reports use.
+        if (metodo == "Tarjeta débito" || metodo == "Tarjeta crédito") metodo = "Tarjeta";
         // A payment method is required only when there is an advance.
         if (reparacion.Anticipo > 0 && metodo != "Efectivo" && metodo != "Transferencia" && metodo != "Tarjeta")
             throw new ArgumentException("Selecciona Efectivo, Transferencia o Tarjeta para el anticipo.");
@@ -6333,6 +6337,78 @@ public static class DatabaseService
         return resumenes;
     }
 
-    // TEMPORARY placeholder (issue 6): replace with the real evidence storage.
-    public static List<EvidenciaReparacionRegistro> ObtenerEvidenciasPorReparacion(string folio) => new();
+    private static void CrearTablaEvidenciasReparaciones(SqliteConnection conexion)
+    {
+        // Keyed by folio, not by repair id: intake photos are stored before the repair exists.
+        const string sql = @"
+                CREATE TABLE IF NOT EXISTS EvidenciasReparaciones
+                (
+                    Id INTEGER PRIMARY KEY AUTOINCREMENT,
+                    Folio TEXT NOT NULL,
+                    Tipo TEXT NOT NULL,
+                    RutaArchivo TEXT NOT NULL,
+                    FechaRegistro TEXT NOT NULL
+                );
+                CREATE INDEX IF NOT EXISTS IX_EvidenciasReparaciones_Folio
+                    ON EvidenciasReparaciones(Folio);";
+
+        using var comando = new SqliteCommand(sql, conexion);
+        comando.ExecuteNonQuery();
+    }
+
+    /// <summary>
+    /// Copies the picked image into the Evidencias folder beside calbevio.db and records the copy
+    /// under the folio and type.
+    /// </summary>
+    public static void GuardarEvidenciaReparacion(string folio, string tipo, string rutaImagen)
+    {
+        Inicializar();
+
+        string carpetaEvidencias = Path.Combine(CarpetaDatos, "Evidencias");
+        Directory.CreateDirectory(carpetaEvidencias);
+
+        // A new name per copy, so photos of the same folio and type never overwrite each other.
+        string rutaArchivo = Path.Combine(carpetaEvidencias,
+            folio + "_" + tipo + "_" + Guid.NewGuid().ToString("N") + Path.GetExtension(rutaImagen));
+        File.Copy(rutaImagen, rutaArchivo);
+
+        using var conexion = new SqliteConnection(ConnectionString);
+        conexion.Open();
+        using var comando = new SqliteCommand(@"
+                INSERT INTO EvidenciasReparaciones (Folio, Tipo, RutaArchivo, FechaRegistro)
+                VALUES (@Folio, @Tipo, @RutaArchivo, @FechaRegistro);", conexion);
+        comando.Parameters.AddWithValue("@Folio", folio);
+        comando.Parameters.AddWithValue("@Tipo", tipo);
+        comando.Parameters.AddWithValue("@RutaArchivo", rutaArchivo);
+        comando.Parameters.AddWithValue("@FechaRegistro", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
+        comando.ExecuteNonQuery();
+    }
+
+    public static List<EvidenciaReparacionRegistro> ObtenerEvidenciasPorReparacion(string folio)
+    {
+        Inicializar();
+
+        List<EvidenciaReparacionRegistro> evidencias = new();
+        using var conexion = new SqliteConnection(ConnectionString);
+        conexion.Open();
+        using var comando = new SqliteCommand(@"
+                SELECT Id, Folio, Tipo, RutaArchivo, FechaRegistro
+                FROM EvidenciasReparaciones
+                WHERE Folio = @Folio
+                ORDER BY Id;", conexion);
+        comando.Parameters.AddWithValue("@Folio", folio ?? "");
+        using var reader = comando.ExecuteReader();
+        while (reader.Read())
+        {
+            evidencias.Add(new EvidenciaReparacionRegistro
+            {
+                Id = ObtenerLong(reader, 0),
+                Folio = ObtenerTexto(reader, 1),
+                Tipo = ObtenerTexto(reader, 2),
+                RutaArchivo = ObtenerTexto(reader, 3),
+                FechaRegistro = ObtenerTexto(reader, 4)
+            });
+        }
+        return evidencias;
+    }
 }

@@ -15,7 +15,7 @@ namespace CalbeVio.Views
         /// Anticipo payment methods that require the second intake photo; both accented and
         /// unaccented spellings are listed, and the comparison ignores case.
         /// </summary>
-        private static readonly HashSet<string> MetodosCaptura2 = new(StringComparer.OrdinalIgnoreCase)
+        internal static readonly HashSet<string> MetodosCaptura2 = new(StringComparer.OrdinalIgnoreCase)
         {
             "Transferencia",
             "Tarjeta débito",
@@ -205,7 +205,8 @@ namespace CalbeVio.Views
                         {
                             Owner = dashboardWindow,
                             Title = $"Fotos pendientes de {folio}",
-                            FolioIntentoExterno = folio
+                            FolioIntentoExterno = folio,
+                            MetodoPagoAnticipo = metodo
                         };
 
                         // The dashboard is told the intake dialog is open, and both exits below
