@@ -18,13 +18,14 @@ namespace CalbeVio.Tests
             DatabaseService.RegistrarSalidaInventario(id, 2, "Venta");
 
             Assert.Equal(6, DatabaseService.ObtenerProductoPorId(id).Stock);
-            var movimientos = DatabaseService.ObtenerMovimientosProducto(id).OrderBy(m => m.Id)
+            // The history lists them newest first, even when they fall in the same second.
+            var movimientos = DatabaseService.ObtenerMovimientosProducto(id)
                 .Select(m => (m.Tipo, m.Cantidad, m.StockAnterior, m.StockNuevo, m.Motivo));
             Assert.Equal(new[]
             {
-                ("Entrada", 5, 0, 5, "Stock inicial"),
+                ("Salida", 2, 8, 6, "Venta"),
                 ("Entrada", 3, 5, 8, "Compra"),
-                ("Salida", 2, 8, 6, "Venta")
+                ("Entrada", 5, 0, 5, "Stock inicial")
             }, movimientos);
         }
     }
