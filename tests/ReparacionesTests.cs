@@ -48,6 +48,13 @@ namespace CalbeVio.Tests
                 var historial = DatabaseService.ObtenerHistorialReparacion(reparacion.Id);
                 Assert.Equal(new[] { "Cambio de estado", "Pago", "Creación" }, historial.Select(h => h.TipoCambio));
                 Assert.Equal(("Recibido", "Listo"), (historial[0].EstadoAnterior, historial[0].EstadoNuevo));
+
+                // A new total, with the balance the edit view derives from it.
+                guardada.Total = 2000m;
+                guardada.Saldo = guardada.Total - guardada.Anticipo;
+                Assert.True(DatabaseService.ActualizarReparacion(guardada));
+                ReparacionRegistro editada = DatabaseService.ObtenerReparacionPorId(reparacion.Id);
+                Assert.Equal((2000m, 1200m), (editada.Total, editada.Saldo));
             }
             finally
             {

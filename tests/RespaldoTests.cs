@@ -16,7 +16,11 @@ namespace CalbeVio.Tests
             string despues = "Después " + Guid.NewGuid();
             string rutaRespaldo = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".ourtbackup");
 
-            ConfiguracionTests.GuardarComoLaVista(new ConfiguracionTaller { NombreTaller = nombre });
+            // A logo whose extension the restore does not take (.tif) must not spoil the backup.
+            string logo = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".tif");
+            File.WriteAllBytes(logo, new byte[] { 1, 2, 3 });
+
+            ConfiguracionTests.GuardarComoLaVista(new ConfiguracionTaller { NombreTaller = nombre, RutaLogo = logo });
             DatabaseService.GuardarCliente(new ClienteRegistro { Nombre = antes, Telefono = antes });
             RespaldoService.CrearRespaldo(rutaRespaldo);
 

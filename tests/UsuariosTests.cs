@@ -53,6 +53,11 @@ namespace CalbeVio.Tests
                 Assert.Null(DatabaseService.ValidarUsuario(nombreUsuario, "Nueva5678"));
 
                 Assert.Throws<InvalidOperationException>(() => DatabaseService.CambiarEstadoUsuario(administrador.Id, false));
+
+                UsuarioRegistro degradado = DatabaseService.ObtenerUsuarioPorId(administrador.Id);
+                degradado.Rol = "Encargado";
+                Assert.Throws<InvalidOperationException>(() => DatabaseService.ActualizarUsuario(degradado));
+                Assert.Equal("Administrador", DatabaseService.ObtenerUsuarioPorId(administrador.Id).Rol);
             });
         }
 

@@ -470,6 +470,36 @@ public static class DatabaseService
 
         conexion.Open();
 
+        // As in CambiarEstadoUsuario, the only active Administrador cannot lose that role.
+        if (NormalizarRol(usuario.Rol) != "Administrador")
+        {
+            const string contarSql = @"
+                    SELECT COUNT(*)
+                    FROM Usuarios
+                    WHERE Id = @Id
+                      AND Activo = 1
+                      AND Rol = 'Administrador' COLLATE NOCASE
+                      AND NOT EXISTS (
+                          SELECT 1
+                          FROM Usuarios
+                          WHERE Id <> @Id
+                            AND Activo = 1
+                            AND Rol = 'Administrador' COLLATE NOCASE);";
+
+            using SqliteCommand contar =
+                new(contarSql, conexion);
+
+            contar.Parameters.AddWithValue(
+                "@Id",
+                usuario.Id);
+
+            if (Convert.ToInt64(contar.ExecuteScalar()) > 0)
+            {
+                throw new InvalidOperationException(
+                    "No puedes quitar el rol al último administrador activo.");
+            }
+        }
+
         const string sql = @"
                 UPDATE Usuarios
                 SET
@@ -3341,10 +3371,10 @@ public static class DatabaseService
                 "Debes iniciar sesión para editar una reparación.");
         }
 
-        // Anticipo and Saldo cannot change through an edit, for any role. Payments go only through
-        // RegistrarPagoReparacion.
+        // Anticipo cannot change through an edit, for any role, and Saldo must stay Total minus
+        // Anticipo (never below 0). Payments go only through RegistrarPagoReparacion.
         if (anterior.Anticipo != reparacion.Anticipo ||
-            anterior.Saldo != reparacion.Saldo)
+            reparacion.Saldo != Math.Max(0m, reparacion.Total - reparacion.Anticipo))
         {
             throw new InvalidOperationException(
                 "Los pagos no se editan directamente. Usa Registrar pago.");
@@ -6278,7 +6308,7 @@ public static class DatabaseService
                         WHEN V.MetodoPago = 'Tarjeta' COLLATE NOCASE
                         THEN V.Total ELSE 0 END), 0) AS Tarjeta,
                     COALESCE(SUM(CASE
-                        WHEN V.MetodoPago NOT IN
+                        WHEN V.MetodoPago COLLATE NOCASE NOT IN
                             ('Efectivo', 'Transferencia', 'Tarjeta')
                         THEN V.Total ELSE 0 END), 0) AS Otros
                 FROM Ventas V

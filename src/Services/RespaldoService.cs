@@ -97,14 +97,22 @@ namespace CalbeVio.Services
                     }
 
                     // The logo is stored under the fixed name logo_taller plus its lowercased
-                    // extension, which ExtraerRespaldoSeguro accepts. A logo with no extension is
-                    // saved as ".png".
+                    // extension. A logo with no extension is saved as ".png". An extension that
+                    // ExtraerRespaldoSeguro would refuse leaves the logo out, so the backup can
+                    // still be restored.
                     archivoLogoRelativo = "logo_taller" + extension.ToLowerInvariant();
 
-                    File.Copy(
-                        configuracion.RutaLogo,
-                        Path.Combine(carpetaTemporal, archivoLogoRelativo),
-                        true);
+                    if (EsArchivoPermitidoRespaldo(archivoLogoRelativo))
+                    {
+                        File.Copy(
+                            configuracion.RutaLogo,
+                            Path.Combine(carpetaTemporal, archivoLogoRelativo),
+                            true);
+                    }
+                    else
+                    {
+                        archivoLogoRelativo = "";
+                    }
                 }
 
                 // On restore, the manifest's Producto and VersionFormato must match these values
