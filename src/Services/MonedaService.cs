@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Text.RegularExpressions;
 
 namespace CalbeVio.Services
 {
@@ -126,6 +128,19 @@ namespace CalbeVio.Services
             string simbolo = ObtenerSimbolo(codigoLimpio);
 
             return $"{simbolo}{valor:N2} {codigoLimpio}";
+        }
+
+        /// <summary>
+        /// decimal.TryParse accepts a thousands separator anywhere, so under en-US "12,5" reads as
+        /// 125 and under es-ES "12.50" as 1250. An amount typed in the culture is taken only when
+        /// each of its thousands separators is followed by a group of exactly three digits.
+        /// </summary>
+        public static bool SeparadoresDeMilesValidos(string texto, CultureInfo cultura)
+        {
+            string separador = cultura.NumberFormat.NumberGroupSeparator;
+
+            return string.IsNullOrEmpty(separador) ||
+                   !Regex.IsMatch(texto ?? "", Regex.Escape(separador) + @"(?!\d{3}(?!\d))");
         }
     }
 }

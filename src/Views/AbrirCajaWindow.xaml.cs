@@ -149,15 +149,20 @@ namespace CalbeVio.Views
             var textoLimpio = texto.Trim();
 
             // Parsing tries the current culture first, then treats comma as the decimal point,
-            // then dot as comma under es-MX; the first that succeeds wins, so "1,500" in a
-            // dot-decimal culture reads as 1500, not 1.5.
-            if (decimal.TryParse(textoLimpio, NumberStyles.Number, CultureInfo.CurrentCulture, out monto))
+            // then dot as thousands and comma as decimal (es-ES); the first that succeeds wins, so
+            // "1,500" in a dot-decimal culture reads as 1500, not 1.5. Thousands separators count
+            // only before groups of three digits, so "12,5" there reads as 12.5.
+            if (decimal.TryParse(textoLimpio, NumberStyles.Number, CultureInfo.CurrentCulture, out monto) &&
+                MonedaService.SeparadoresDeMilesValidos(textoLimpio, CultureInfo.CurrentCulture))
                 return true;
 
             if (decimal.TryParse(textoLimpio.Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out monto))
                 return true;
 
-            if (decimal.TryParse(textoLimpio.Replace(".", ","), NumberStyles.Number, new CultureInfo("es-MX"), out monto))
+            var culturaComaDecimal = new CultureInfo("es-ES");
+
+            if (decimal.TryParse(textoLimpio, NumberStyles.Number, culturaComaDecimal, out monto) &&
+                MonedaService.SeparadoresDeMilesValidos(textoLimpio, culturaComaDecimal))
                 return true;
 
             return false;

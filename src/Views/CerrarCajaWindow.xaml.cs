@@ -39,6 +39,7 @@ namespace CalbeVio.Views
 
                 if (sesion == null || sesion.Id != sesionCajaId)
                 {
+                    sesion = null;
                     MostrarError("La sesión de caja ya no se encuentra abierta.");
                     BtnCerrarCaja.IsEnabled = false;
                     return;
@@ -288,12 +289,14 @@ namespace CalbeVio.Views
             var valor = texto.Trim();
 
             // Tries the user's culture first, so "1.234,50" reads correctly under a comma-decimal
-            // culture.
+            // culture. It is taken only when its thousands separators stand before groups of three
+            // digits, so "12,5" under a dot-decimal culture reaches the fallback.
             if (decimal.TryParse(
                 valor,
                 NumberStyles.Number,
                 CultureInfo.CurrentCulture,
-                out monto))
+                out monto) &&
+                MonedaService.SeparadoresDeMilesValidos(valor, CultureInfo.CurrentCulture))
             {
                 return true;
             }

@@ -322,8 +322,9 @@ namespace CalbeVio.Views
         }
 
         /// <summary>
-        /// Tries the current culture, then the invariant culture, then retries with commas turned
-        /// into dots. For example, "12,5" becomes "12.5" and reads as 12.5. Blank input is always
+        /// Tries the current culture, then the invariant culture, each only when its thousands
+        /// separators stand before groups of three digits, then retries with commas turned into
+        /// dots. For example, "12,5" becomes "12.5" and reads as 12.5. Blank input is always
         /// rejected.
         /// </summary>
         private bool IntentarObtenerDecimal(string valor, out decimal resultado)
@@ -337,12 +338,14 @@ namespace CalbeVio.Views
 
             string texto = valor.Trim();
 
-            if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out resultado))
+            if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out resultado) &&
+                MonedaService.SeparadoresDeMilesValidos(texto, CultureInfo.CurrentCulture))
             {
                 return true;
             }
 
-            if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out resultado))
+            if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out resultado) &&
+                MonedaService.SeparadoresDeMilesValidos(texto, CultureInfo.InvariantCulture))
             {
                 return true;
             }

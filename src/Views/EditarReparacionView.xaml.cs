@@ -280,12 +280,14 @@ namespace CalbeVio.Views
 
         private decimal ObtenerDecimal(string valor)
         {
-            if (decimal.TryParse(valor, NumberStyles.Any, CultureInfo.CurrentCulture, out decimal resultadoLocal))
+            if (decimal.TryParse(valor, NumberStyles.Any, CultureInfo.CurrentCulture, out decimal resultadoLocal) &&
+                MonedaService.SeparadoresDeMilesValidos(valor, CultureInfo.CurrentCulture))
             {
                 return resultadoLocal;
             }
 
-            if (decimal.TryParse(valor, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal resultadoInvariant))
+            if (decimal.TryParse(valor, NumberStyles.Any, CultureInfo.InvariantCulture, out decimal resultadoInvariant) &&
+                MonedaService.SeparadoresDeMilesValidos(valor, CultureInfo.InvariantCulture))
             {
                 return resultadoInvariant;
             }

@@ -248,8 +248,9 @@ namespace CalbeVio.Views
         }
 
         /// <summary>
-        /// Parsing tries the current culture first, then the invariant culture, then the text with
-        /// commas turned into dots. Empty or whitespace text fails with resultado set to 0.
+        /// Parsing tries the current culture first, then the invariant culture, each only when its
+        /// thousands separators stand before groups of three digits, then the text with commas
+        /// turned into dots. Empty or whitespace text fails with resultado set to 0.
         /// </summary>
         private bool IntentarObtenerDecimal(string valor, out decimal resultado)
         {
@@ -262,12 +263,14 @@ namespace CalbeVio.Views
 
             string texto = valor.Trim();
 
-            if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out resultado))
+            if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.CurrentCulture, out resultado) &&
+                MonedaService.SeparadoresDeMilesValidos(texto, CultureInfo.CurrentCulture))
             {
                 return true;
             }
 
-            if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out resultado))
+            if (decimal.TryParse(texto, NumberStyles.Any, CultureInfo.InvariantCulture, out resultado) &&
+                MonedaService.SeparadoresDeMilesValidos(texto, CultureInfo.InvariantCulture))
             {
                 return true;
             }

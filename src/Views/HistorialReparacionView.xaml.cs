@@ -653,7 +653,7 @@ namespace CalbeVio.Views
 
                 // When " por " is missing, or is found too early, the line falls through and is
                 // shown untranslated.
-                if (indexPor > 0)
+                if (indexPor >= "Abono de ".Length)
                 {
                     string importe = contenido.Substring("Abono de ".Length, indexPor - "Abono de ".Length).Trim();
                     string metodo = contenido.Substring(indexPor + " por ".Length).Trim();

@@ -209,12 +209,14 @@ namespace CalbeVio.Views
             string limpio = texto.Trim();
 
             // Current culture goes first so a locale using comma as the decimal separator reads
-            // "12,50" as 12.50.
+            // "12,50" as 12.50. It is taken only when its thousands separators stand before groups
+            // of three digits, so "12,5" under a dot-decimal culture reaches the fallback.
             if (decimal.TryParse(
                 limpio,
                 NumberStyles.Number,
                 CultureInfo.CurrentCulture,
-                out monto))
+                out monto) &&
+                MonedaService.SeparadoresDeMilesValidos(limpio, CultureInfo.CurrentCulture))
             {
                 return true;
             }

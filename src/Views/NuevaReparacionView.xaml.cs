@@ -58,13 +58,15 @@ namespace CalbeVio.Views
             // NumberStyles.Any also accepts currency symbols, thousands separators and
             // parentheses, so "$1,200.00" parses under the current culture.
             if (decimal.TryParse(valor, NumberStyles.Any,
-                CultureInfo.CurrentCulture, out decimal resultado))
+                CultureInfo.CurrentCulture, out decimal resultado) &&
+                MonedaService.SeparadoresDeMilesValidos(valor, CultureInfo.CurrentCulture))
             {
                 return resultado;
             }
 
             if (decimal.TryParse(valor, NumberStyles.Any,
-                CultureInfo.InvariantCulture, out resultado))
+                CultureInfo.InvariantCulture, out resultado) &&
+                MonedaService.SeparadoresDeMilesValidos(valor, CultureInfo.InvariantCulture))
             {
                 return resultado;
             }

@@ -223,13 +223,15 @@ namespace CalbeVio.Views
         private decimal ObtenerDecimal(string valor)
         {
             if (decimal.TryParse(valor, NumberStyles.Any,
-                CultureInfo.CurrentCulture, out decimal resultado))
+                CultureInfo.CurrentCulture, out decimal resultado) &&
+                MonedaService.SeparadoresDeMilesValidos(valor, CultureInfo.CurrentCulture))
             {
                 return resultado;
             }
 
             if (decimal.TryParse(valor, NumberStyles.Any,
-                CultureInfo.InvariantCulture, out resultado))
+                CultureInfo.InvariantCulture, out resultado) &&
+                MonedaService.SeparadoresDeMilesValidos(valor, CultureInfo.InvariantCulture))
             {
                 return resultado;
             }

@@ -113,11 +113,11 @@ namespace CalbeVio.Views
                 return false;
             }
 
-            var telefono = TxtTelefono.Text.Trim();
-            var whatsApp = TxtWhatsApp.Text.Trim();
+            var telefono = LimpiarTelefono(TxtTelefono.Text);
+            var whatsApp = LimpiarTelefono(TxtWhatsApp.Text);
 
-            // At least one of the two numbers must be present. This check uses the raw text, so
-            // input like "---" passes here but becomes empty after LimpiarTelefono.
+            // At least one of the two numbers must be present. This check uses the cleaned text
+            // that is saved, so input like "---" counts as empty.
             if (string.IsNullOrWhiteSpace(telefono) && string.IsNullOrWhiteSpace(whatsApp))
             {
                 MessageBox.Show(

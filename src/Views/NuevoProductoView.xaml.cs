@@ -295,8 +295,8 @@ namespace CalbeVio.Views
         /// <summary>
         /// Tries the current culture first, then the invariant culture, then the invariant culture
         /// with commas turned into dots. This accepts "12,50" on a dot-decimal machine as 12.50.
-        /// NumberStyles.Any also allows currency symbols and thousands separators. Empty input
-        /// counts as invalid instead of 0.
+        /// NumberStyles.Any also allows currency symbols and thousands separators, the latter only
+        /// before groups of three digits. Empty input counts as invalid instead of 0.
         /// </summary>
         private bool IntentarObtenerDecimal(string valor, out decimal resultado)
         {
@@ -307,10 +307,12 @@ namespace CalbeVio.Views
 
             var texto = valor.Trim();
 
-            if (decimal.TryParse(texto, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out resultado))
+            if (decimal.TryParse(texto, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out resultado) &&
+                MonedaService.SeparadoresDeMilesValidos(texto, System.Globalization.CultureInfo.CurrentCulture))
                 return true;
 
-            if (decimal.TryParse(texto, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out resultado))
+            if (decimal.TryParse(texto, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out resultado) &&
+                MonedaService.SeparadoresDeMilesValidos(texto, System.Globalization.CultureInfo.InvariantCulture))
                 return true;
 
             return decimal.TryParse(

@@ -34,11 +34,14 @@ namespace CalbeVio.Views
         {
             var textoMonto = TxtMonto.Text.Trim();
 
-            // Parses with the current culture first, then the invariant culture.
+            // Parses with the current culture first, then the invariant culture, each only when its
+            // thousands separators stand before groups of three digits.
             // NumberStyles.Number accepts a sign, so zero and negative amounts reach the database
             // call, and whatever rules it enforces show up through the catch.
-            if (!decimal.TryParse(textoMonto, NumberStyles.Number, CultureInfo.CurrentCulture, out var monto) &&
-                !decimal.TryParse(textoMonto, NumberStyles.Number, CultureInfo.InvariantCulture, out monto))
+            if (!(decimal.TryParse(textoMonto, NumberStyles.Number, CultureInfo.CurrentCulture, out var monto) &&
+                  MonedaService.SeparadoresDeMilesValidos(textoMonto, CultureInfo.CurrentCulture)) &&
+                !(decimal.TryParse(textoMonto, NumberStyles.Number, CultureInfo.InvariantCulture, out monto) &&
+                  MonedaService.SeparadoresDeMilesValidos(textoMonto, CultureInfo.InvariantCulture)))
             {
                 MessageBox.Show(
                     "Introduce un importe válido.",

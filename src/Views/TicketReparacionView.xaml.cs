@@ -161,8 +161,7 @@ namespace CalbeVio.Views
         {
             string telefonoLimpio = LimpiarTelefono(telefonoWhatsApp);
 
-            // The cleaned number is empty only when the phone text is blank; any text without
-            // digits still returns the country prefix and passes this check.
+            // The cleaned number is empty when the phone text holds no digits other than zeros.
             if (string.IsNullOrWhiteSpace(telefonoLimpio))
             {
                 MessageBox.Show(
@@ -260,6 +259,11 @@ namespace CalbeVio.Views
             // Leading zeros are dropped before the prefix check, so "0052 55…" becomes "5255…" and
             // is not prefixed twice.
             numeros = numeros.TrimStart('0');
+
+            if (numeros.Length == 0)
+            {
+                return "";
+            }
 
             string prefijo =
                 string.IsNullOrWhiteSpace(configuracion.PrefijoPais)

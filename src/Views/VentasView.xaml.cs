@@ -309,9 +309,11 @@ namespace CalbeVio.Services
             }
 
             // Loading the current settings first keeps every other field when the whole file is
-            // rewritten. If loading fails, the defaults are what get written alongside the
-            // language.
-            ConfiguracionTaller configuracion = ObtenerConfiguracion();
+            // rewritten. A file that exists but cannot be read throws here, so it is not
+            // replaced by the defaults.
+            ConfiguracionTaller configuracion = File.Exists(ArchivoConfiguracion)
+                ? JsonSerializer.Deserialize<ConfiguracionTaller>(File.ReadAllText(ArchivoConfiguracion)) ?? CrearPredeterminada()
+                : CrearPredeterminada();
             configuracion.Idioma = idioma;
 
             // The folder may not exist before the first save, and WriteAllText does not create it.
