@@ -884,4 +884,27 @@ namespace CalbeVio.Views
             return parrafo;
         }
     }
+
+    /// <summary>
+    /// The defaults here match the values ConfiguracionService falls back to for currency,
+    /// language, date format and phone prefix.
+    /// </summary>
+    public class ConfiguracionTallerTicket
+    {
+        public string NombreTaller { get; set; } = "";
+        public string WhatsApp { get; set; } = "";
+        public string Telefono { get; set; } = "";
+        public string Correo { get; set; } = "";
+        public string Direccion { get; set; } = "";
+        public string Moneda { get; set; } = "MXN";
+        public string Idioma { get; set; } = "es";
+        public string FormatoFecha { get; set; } = "dd/MM/yyyy";
+        public string PrefijoPais { get; set; } = "52";
+        public string RutaLogo { get; set; } = "";
+        public bool MostrarLogoTicket { get; set; } = true;
+        public string TamanoTicket { get; set; } = "80";
+        public string PoliticasGarantia { get; set; } = "";
+        public string CondicionesRecepcion { get; set; } = "";
+        public string MensajeTicket { get; set; } = "";
+    }
 }

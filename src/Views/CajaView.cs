@@ -1,8 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-using Microsoft.Win32;
-using CalbeVio.Services;
-
 namespace CalbeVio.Views
 {
     /// <summary>
