@@ -56,18 +56,18 @@ namespace CalbeVio
                 // matches, the combo stays unselected.
                 foreach (var item in CmbIdioma.Items)
                 {
-                    if (item is not ComboBoxItem combo)
+                    if (item is not ComboBoxItem comboItem)
                         continue;
 
                     var etiqueta =
-                        combo.Tag?.ToString() ?? "";
+                        comboItem.Tag?.ToString() ?? "";
 
                     if (string.Equals(
                         etiqueta,
                         idiomaActual,
                         StringComparison.OrdinalIgnoreCase))
                     {
-                        CmbIdioma.SelectedItem = combo;
+                        CmbIdioma.SelectedItem = comboItem;
                         break;
                     }
                 }
@@ -85,11 +85,11 @@ namespace CalbeVio
             if (cargandoIdioma)
                 return;
 
-            if (CmbIdioma.SelectedItem is not ComboBoxItem combo)
+            if (CmbIdioma.SelectedItem is not ComboBoxItem itemSeleccionado)
                 return;
 
             var idiomaSeleccionado =
-                combo.Tag?.ToString() ?? "es";
+                itemSeleccionado.Tag?.ToString() ?? "es";
 
             // An item with no Tag, or an unknown one, falls back to "es" before it is applied and
             // saved.

@@ -2909,11 +2909,11 @@ public static class DatabaseService
                         SELECT last_insert_rowid();
                     ";
 
-                using SqliteCommand pidcomando =
+                using SqliteCommand obtenerId =
                     new(obtenerIdSql, conexion, transaccion);
 
                 object? resultado =
-                    pidcomando.ExecuteScalar();
+                    obtenerId.ExecuteScalar();
 
                 reparacion.Id =
                     resultado == null ||
@@ -3227,7 +3227,7 @@ public static class DatabaseService
             // El anticipo en efectivo va a la caja propia del técnico; Administrador
             // jamás se usa como sustituto. Si no puede registrarse el efectivo, no
             // se guarda la reparación.
-            long cajaId = 0, usuarioAnticipo = 0;
+            long cajaId = 0, usuarioAperturaCaja = 0;
             // Both register checks run before the repair is inserted. A cash advance with no
             // register of the user's own stores nothing.
             if (reparacion.Anticipo > 0 && metodo == "Efectivo")
@@ -3241,13 +3241,13 @@ public static class DatabaseService
                 if (reader.Read())
                 {
                     cajaId = Convert.ToInt64(reader["Id"]);
-                    usuarioAnticipo = Convert.ToInt64(reader["UsuarioAperturaId"]);
+                    usuarioAperturaCaja = Convert.ToInt64(reader["UsuarioAperturaId"]);
                 }
                 // Closed before the INSERT commands run on this connection.
                 reader.Close();
                 if (cajaId <= 0)
                     throw new InvalidOperationException("Abre tu caja antes de recibir un anticipo en efectivo.");
-                if (usuarioAnticipo != SesionUsuarioService.UsuarioId)
+                if (usuarioAperturaCaja != SesionUsuarioService.UsuarioId)
                     throw new InvalidOperationException(
                         "La caja está abierta por otro usuario. No puedes registrar el anticipo en esa caja.");
             }

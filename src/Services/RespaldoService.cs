@@ -218,7 +218,7 @@ namespace CalbeVio.Services
                 string carpetaEmergencia = Path.Combine(CarpetaDatos, "RespaldosEmergencia");
                 Directory.CreateDirectory(carpetaEmergencia);
 
-                string baseEmergencia = Path.Combine(
+                string respaldoEmergencia = Path.Combine(
                     carpetaEmergencia,
                     $"AntesRestaurar_{DateTime.Now:yyyy-MM-dd_HHmmss}.ourtbackup");
 
@@ -229,11 +229,11 @@ namespace CalbeVio.Services
                 {
                     // If the emergency copy fails, the general catch wraps the error, and nothing
                     // in the live data folder has been replaced yet.
-                    CrearRespaldo(baseEmergencia);
+                    CrearRespaldo(respaldoEmergencia);
                 }
                 else
                 {
-                    baseEmergencia = "";
+                    respaldoEmergencia = "";
                 }
 
                 // Stale -wal and -shm files are removed first so they cannot be paired with the
@@ -304,7 +304,7 @@ namespace CalbeVio.Services
                 return new ResultadoRestauracion
                 {
                     Correcto = true,
-                    RutaRespaldoEmergencia = baseEmergencia,
+                    RutaRespaldoEmergencia = respaldoEmergencia,
                     NombreTaller = manifiesto.NombreTaller
                 };
             }

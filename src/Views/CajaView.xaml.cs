@@ -545,9 +545,9 @@ namespace CalbeVio.Views
 
             // Current culture goes before invariant, so an ambiguous value such as "03/04/2024" is
             // read the local way.
-            if (DateTime.TryParse(fecha, CultureInfo.CurrentCulture, DateTimeStyles.None, out var fechaActual))
+            if (DateTime.TryParse(fecha, CultureInfo.CurrentCulture, DateTimeStyles.None, out var fechaCulturaActual))
             {
-                return fechaActual;
+                return fechaCulturaActual;
             }
 
             if (DateTime.TryParse(fecha, CultureInfo.InvariantCulture, DateTimeStyles.None, out var fechaInvariante))

@@ -1024,7 +1024,7 @@ namespace CalbeVio.Views
 
         private System.Windows.Controls.TextBox CrearTextBox(string texto = "")
         {
-            System.Windows.Controls.TextBox textBox = new System.Windows.Controls.TextBox
+            return new System.Windows.Controls.TextBox
             {
                 Text = texto,
                 Height = 42,
@@ -1036,13 +1036,11 @@ namespace CalbeVio.Views
                     System.Windows.Media.Color.FromRgb(27, 61, 89)),
                 BorderThickness = new System.Windows.Thickness(1)
             };
-
-            return textBox;
         }
 
         private System.Windows.Controls.PasswordBox CrearPasswordBox()
         {
-            System.Windows.Controls.PasswordBox passwordBox = new System.Windows.Controls.PasswordBox
+            return new System.Windows.Controls.PasswordBox
             {
                 Height = 42,
                 Padding = new System.Windows.Thickness(11, 8, 11, 8),
@@ -1053,8 +1051,6 @@ namespace CalbeVio.Views
                     System.Windows.Media.Color.FromRgb(27, 61, 89)),
                 BorderThickness = new System.Windows.Thickness(1)
             };
-
-            return passwordBox;
         }
 
         /// <summary>

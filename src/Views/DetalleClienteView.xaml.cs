@@ -107,7 +107,7 @@ namespace CalbeVio.Views
                     ? "1 repair"
                     : $"{cantidad} repairs",
 
-                "pt" => quantidadeTextoPortugues(cantidad),
+                "pt" => ObtenerTextoCantidadReparacionesPortugues(cantidad),
 
                 _ => cantidad == 1
                     ? "1 reparación"
@@ -115,7 +115,7 @@ namespace CalbeVio.Views
             };
         }
 
-        private string quantidadeTextoPortugues(int cantidad)
+        private string ObtenerTextoCantidadReparacionesPortugues(int cantidad)
         {
             return cantidad == 1
                 ? "1 reparo"

@@ -94,7 +94,7 @@ namespace CalbeVio.Views
                     Normalizar(registro.EstadoNuevo),
                     StringComparison.OrdinalIgnoreCase);
 
-            HistorialVisual visual = new HistorialVisual
+            return new HistorialVisual
             {
                 TipoCambioMostrar = tipo,
                 FechaMostrar = FormatearFecha(registro.Fecha),
@@ -106,8 +106,6 @@ namespace CalbeVio.Views
                 ColorIndicador = ObtenerColorIndicador(registro.TipoCambio),
                 ColorTitulo = ObtenerColorTitulo(registro.TipoCambio)
             };
-
-            return visual;
         }
 
         /// <summary>
@@ -153,15 +151,15 @@ namespace CalbeVio.Views
             // The configured pattern supplies the date part; the time part is fixed: 12-hour with
             // AM/PM for English, 24-hour otherwise. For example, "yyyy-MM-dd" in English gives
             // "2024-04-03 • 02:30 PM".
-            string base_ = string.IsNullOrWhiteSpace(formatoFecha)
+            string formatoBase = string.IsNullOrWhiteSpace(formatoFecha)
                 ? "dd/MM/yyyy"
                 : formatoFecha.Trim();
 
             try
             {
                 return ObtenerIdiomaActual() == "en"
-                    ? fechaInterpretada.ToString($"{base_} • hh:mm tt", CultureInfo.InvariantCulture)
-                    : fechaInterpretada.ToString($"{base_} • HH:mm", CultureInfo.InvariantCulture);
+                    ? fechaInterpretada.ToString($"{formatoBase} • hh:mm tt", CultureInfo.InvariantCulture)
+                    : fechaInterpretada.ToString($"{formatoBase} • HH:mm", CultureInfo.InvariantCulture);
             }
             catch
             {

@@ -238,12 +238,12 @@ namespace CalbeVio.Views
                     }
                 }
 
-                System.Windows.Controls.ComboBoxItem itemMetodoRecepcion =
-                    CmbMetodoPagoAnticipo.SelectedItem as System.Windows.Controls.ComboBoxItem;
+                ComboBoxItem itemMetodoRecepcion =
+                    CmbMetodoPagoAnticipo.SelectedItem as ComboBoxItem;
 
                 string metodoPagoRecepcion =
                     itemMetodoRecepcion?.Tag?.ToString() ??
-                    ((itemMetodoRecepcion == null) ? null : itemMetodoRecepcion.Content?.ToString()) ??
+                    itemMetodoRecepcion?.Content?.ToString() ??
                     "";
 
                 // A quote without an answer is saved without registering the anticipo; every other
@@ -251,12 +251,12 @@ namespace CalbeVio.Views
                 if (string.Equals(estado?.Trim(), "Cotizado sin respuesta", StringComparison.OrdinalIgnoreCase))
                 {
                     DatabaseService.GuardarReparacion(reparacion);
-                    string datosTicket = string.Concat(marca, " ", TxtModelo.Text.Trim()).Trim();
+                    string equipo = string.Concat(marca, " ", TxtModelo.Text.Trim()).Trim();
                     TicketReparacionView ticket = new TicketReparacionView(
                         folio,
                         TxtCliente.Text.Trim(),
                         TxtTelefono.Text.Trim(),
-                        datosTicket,
+                        equipo,
                         TxtImei.Text.Trim(),
                         TxtSerial.Text.Trim(),
                         TxtProblema.Text.Trim(),
@@ -276,12 +276,12 @@ namespace CalbeVio.Views
                     DatabaseService.GuardarReparacionConAnticipo(
                         reparacion,
                         metodoPagoRecepcion);
-                    string datosTicket = string.Concat(marca, " ", TxtModelo.Text.Trim()).Trim();
+                    string equipo = string.Concat(marca, " ", TxtModelo.Text.Trim()).Trim();
                     TicketReparacionView ticket = new TicketReparacionView(
                         folio,
                         TxtCliente.Text.Trim(),
                         TxtTelefono.Text.Trim(),
-                        datosTicket,
+                        equipo,
                         TxtImei.Text.Trim(),
                         TxtSerial.Text.Trim(),
                         TxtProblema.Text.Trim(),

@@ -50,7 +50,7 @@ namespace CalbeVio.Views
 
                     if (clienteExistente != null)
                     {
-                        var result = MessageBox.Show(
+                        var respuesta = MessageBox.Show(
                             "Ya existe un cliente registrado con este teléfono:\n\n" +
                             clienteExistente.Nombre + "\n" +
                             clienteExistente.Telefono + "\n\n" +
@@ -61,7 +61,7 @@ namespace CalbeVio.Views
 
                         // Any answer other than Yes cancels the save and returns focus to the
                         // phone field; choosing Yes allows a second client with the same number.
-                        if (result != MessageBoxResult.Yes)
+                        if (respuesta != MessageBoxResult.Yes)
                         {
                             TxtTelefono.Focus();
                             return;
