@@ -69,8 +69,7 @@ namespace CalbeVio.Views
             // and date format reads from it.
             configuracion = CargarConfiguracion();
 
-            // Must run after CargarConfiguracion is not required, but it must run before
-            // ActualizarTicket, which prints this date.
+            // Must run before ActualizarTicket, which prints this date.
             fechaRecepcion = ObtenerFechaRecepcionReal();
 
             ActualizarTicket();
@@ -271,7 +270,7 @@ namespace CalbeVio.Views
                 : configuracion.PrefijoPais;
 
             // The prefix is added only when the digits don't already start with it. With prefix
-            // "52", "044 55 1234 5678" becomes "4455123456785" → "524455123456 78"-style, while
+            // "52", "044 55 1234 5678" becomes "52445512345678", while
             // "5215551234" is left as is; a local number that happens to start with the prefix
             // digits gets no prefix.
             if (!numeros.StartsWith(prefijo))
@@ -589,8 +588,8 @@ namespace CalbeVio.Views
 
             string texto = valor.Trim().ToLowerInvariant();
 
-            // Checked from longest period down, and by substring only: "90" must come before
-            // "30"/"60"/"7" is not an issue, but a text like "170 días" still matches "7", and
+            // Checked from longest period down, and by substring only, so a text like "170 días"
+            // still matches "7", and
             // "15" wins over "7" only because it is tested first.
             if (texto.Contains("90"))
             {
