@@ -1,5 +1,4 @@
 using System;
-using CalbeVio.Services;
 
 namespace CalbeVio.Services
 {

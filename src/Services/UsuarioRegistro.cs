@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using Microsoft.Data.Sqlite;
-
 namespace CalbeVio.Services
 {
     public class UsuarioRegistro
