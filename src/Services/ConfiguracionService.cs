@@ -1,11 +1,10 @@
 using System;
+using System.IO;
+using System.Text.Json;
+using CalbeVio.Views;
 
 namespace CalbeVio.Services
 {
-    using System.IO;
-    using System.Text.Json;
-    using CalbeVio.Views;
-
     public static class ConfiguracionService
     {
         private static readonly string CarpetaConfiguracion =
